@@ -95,15 +95,19 @@ public partial class MainWindow : Window
                 if(TryParseIncomingCapture(command,out int incomingCount,out var session,out var packet))
                 {
                     var rows=new List<Sample>(incomingCount);
-                    for(int i=0;i<incomingCount;i++)
+                    try
                     {
-                        var row=await reader.ReadLineAsync(cancellation);
-                        if(row==null)throw new InvalidDataException("Capture ended early");
-                        var p=row.Split(',');
-                        if(p.Length!=3||!double.TryParse(p[0],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out var us)||!double.IsFinite(us)||us<0||!int.TryParse(p[1],out var sda)||sda is<0 or>1||!int.TryParse(p[2],out var scl)||scl is<0 or>1||(rows.Count>0&&us<=rows[^1].Us))throw new InvalidDataException($"Invalid transition at row {i+1}");
-                        rows.Add(new Sample(us,sda,scl));
+                        for(int i=0;i<incomingCount;i++)
+                        {
+                            var row=await reader.ReadLineAsync(cancellation);
+                            if(row==null)throw new InvalidDataException("Capture ended early");
+                            var p=row.Split(',');
+                            if(p.Length!=3||!double.TryParse(p[0],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out var us)||!double.IsFinite(us)||us<0||!int.TryParse(p[1],out var sda)||sda is<0 or>1||!int.TryParse(p[2],out var scl)||scl is<0 or>1||(rows.Count>0&&us<=rows[^1].Us))throw new InvalidDataException($"Invalid transition at row {i+1}");
+                            rows.Add(new Sample(us,sda,scl));
+                        }
+                        if(await reader.ReadLineAsync(cancellation)!="END")throw new InvalidDataException("Missing END marker");
                     }
-                    if(await reader.ReadLineAsync(cancellation)!="END")throw new InvalidDataException("Missing END marker");
+                    catch(InvalidDataException error){await writer.WriteLineAsync($"ERR {error.Message}");continue;}
                     await Dispatcher.InvokeAsync(()=>
                     {
                         if(viewingImportedCapture)return;
@@ -154,7 +158,7 @@ public partial class MainWindow : Window
                 await writer.WriteLineAsync("ERR UNKNOWN_COMMAND");
             }
             catch(OperationCanceledException) when(cancellation.IsCancellationRequested){break;}
-            catch(Exception){ }
+            catch(Exception){await Task.Delay(1000,cancellation).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);}
         }
     }
 

@@ -491,7 +491,7 @@ public partial class MainWindow : Window
         var detailBrush=new SolidColorBrush(Color.FromRgb(155,182,213));
         TimelineWave.Children.Add(new Line{X1=WaveOriginX,X2=TimelineWave.Width,Y1=22,Y2=22,Stroke=detailBrush,StrokeThickness=.8,Opacity=.65,IsHitTestVisible=false});
         double firstPacketStart=packetRegions[0].StartUs;
-        double[] labelRightedges=new double[3];
+        double[] labelRightEdges=new double[3];
         foreach(var packet in packetRegions)
         {
             if(packet.StartUs<viewStartUs||packet.StartUs>viewEndUs)continue;
@@ -503,9 +503,9 @@ public partial class MainWindow : Window
             label.Measure(new Size(double.PositiveInfinity,double.PositiveInfinity));
             double labelLeft=Math.Max(WaveOriginX,Math.Min(TimelineWave.Width-label.DesiredSize.Width,x-2));
             int row=-1;
-            for(int candidate=0;candidate<3;candidate++)if(labelLeft>=labelRightedges[candidate]+4){row=candidate;break;}
+            for(int candidate=0;candidate<3;candidate++)if(labelLeft>=labelRightEdges[candidate]+4){row=candidate;break;}
             if(row<0)continue;
-            labelRightedges[row]=labelLeft+label.DesiredSize.Width;
+            labelRightEdges[row]=labelLeft+label.DesiredSize.Width;
             Canvas.SetLeft(label,labelLeft);Canvas.SetTop(label,28+row*18);TimelineWave.Children.Add(label);
         }
     }
@@ -559,17 +559,17 @@ public partial class MainWindow : Window
     }
     void DrawChannel(int channel,double y,Brush brush,double scale,double t0)
     {
-        int level=Get(samples[0],channel);
-        int start=1;while(start<samples.Count&&samples[start].Us<t0){level=Get(samples[start],channel);start++;}
+        int level=ChannelLevel(samples[0],channel);
+        int start=1;while(start<samples.Count&&samples[start].Us<t0){level=ChannelLevel(samples[start],channel);start++;}
         var geometry=new StreamGeometry();
         using(var g=geometry.Open()){
             g.BeginFigure(new Point(WaveOriginX,y+(level==1?0:38)),false,false);
-            for(int i=start;i<samples.Count&&samples[i].Us<=viewEndUs;i++){var x=XFromTime(samples[i].Us);g.LineTo(new Point(x,y+(level==1?0:38)),true,false);level=Get(samples[i],channel);g.LineTo(new Point(x,y+(level==1?0:38)),true,false);}
+            for(int i=start;i<samples.Count&&samples[i].Us<=viewEndUs;i++){var x=XFromTime(samples[i].Us);g.LineTo(new Point(x,y+(level==1?0:38)),true,false);level=ChannelLevel(samples[i],channel);g.LineTo(new Point(x,y+(level==1?0:38)),true,false);}
         }
         geometry.Freeze();
         Wave.Children.Add(new System.Windows.Shapes.Path{Stroke=brush,StrokeThickness=2,Data=geometry,IsHitTestVisible=false});
     }
-    static int Get(Sample s,int channel)=>channel==0?s.Sda:s.Scl;
+    static int ChannelLevel(Sample s,int channel)=>channel==0?s.Sda:s.Scl;
     void AddText(string value,double x,double y,Brush brush)
     {var t=new TextBlock{Text=value,Foreground=brush,FontWeight=FontWeights.Bold,FontSize=15};Canvas.SetLeft(t,x);Canvas.SetTop(t,y);Wave.Children.Add(t);}
 
@@ -663,12 +663,12 @@ List<DecodedEvent> GetDecodedEvents()
         double viewport=Scroller.ViewportWidth;
         if(viewport<=125)return;
         const double labelWidth=101,rightWaveMargin=24;
-        double availableWavefomWidth=viewport-labelWidth-rightWaveMargin;
+        double availableWaveformWidth=viewport-labelWidth-rightWaveMargin;
         if(which==0)
         {
             double separation=Math.Abs(XFromTime(cursor2Us.Value)-XFromTime(cursor1Us.Value));
-            if(separation>availableWavefomWidth&&ZoomSlider.Value>ZoomSlider.Minimum)
-                ZoomSlider.Value=Math.Max(ZoomSlider.Minimum,ZoomSlider.Value*(availableWavefomWidth/separation));
+            if(separation>availableWaveformWidth&&ZoomSlider.Value>ZoomSlider.Minimum)
+                ZoomSlider.Value=Math.Max(ZoomSlider.Minimum,ZoomSlider.Value*(availableWaveformWidth/separation));
         }
         Dispatcher.BeginInvoke(new Action(()=>{
             if(samples.Count<2||!cursor1Us.HasValue||!cursor2Us.HasValue)return;

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     readonly Brush sdaBrush=new SolidColorBrush(Color.FromRgb(77,215,166)), sclBrush=new SolidColorBrush(Color.FromRgb(83,170,249));
     readonly CancellationTokenSource pipeCancellation=new();
     int decodedSampleCount=-1; List<DecodedEvent>? decodedCache; int frequencySampleCount=-1; string? frequencyCache;
-    readonly Stopwatch renderWatch=new(); double lastRenderMs; int renderedFrames,skippedFrames;
+    readonly Stopwatch renderWatch=new(); double lastRenderMs; int renderedFrames;
     int liveSessionId=-1; bool viewingImportedCapture;
     readonly List<PacketRegion> packetRegions=new(); int lastPacketId; int legacyPacketNumber;
     bool fitTransaction=true; int focusedTransaction=-1; List<(double Start,double End)> transactionRanges=new();
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
                 using var stream=File.OpenRead(dialog.FileName);
                 using var reader=new BinaryReader(stream,Encoding.UTF8);
                 if(reader.ReadUInt32()!=0x314C4049) throw new FormatException("Not an ILA capture file.");
-                var version=reader.ReadInt32(); if(version is not 1 and not 2) throw new FormatException("Unsupported ILA file version.");
+                var version=reader.ReadInt32(); if(version is not 1 and not IlaVersion) throw new FormatException("Unsupported ILA file version.");
                 _=DateTime.FromBinary(reader.ReadInt64()); _=reader.ReadDouble();
                 int count=reader.ReadInt32(); if(count<2||count>MaxFileSamples||stream.Length-stream.Position<count*9L) throw new FormatException("Invalid capture size or truncated file.");
                 loaded.Capacity=count;
@@ -520,8 +520,7 @@ public partial class MainWindow : Window
             double actualMid=(segment.ActualStart+segment.ActualEnd)/2;
             double x=XFromTime(actualMid); if(x<WaveOriginX||x>Wave.Width-15)continue;
             var highlight=Brushes.Goldenrod;
-            var linePath=new Line{X1=x,X2=x,Y1=72,Y2=357,Stroke=highlight,StrokeThickness=1.2,StrokeDashArray=new DoubleCollection{3,3},Opacity=.8,IsHitTestVisible=false};
-            Wave.Children.Add(linePath);
+            Wave.Children.Add(new Line{X1=x,X2=x,Y1=72,Y2=357,Stroke=highlight,StrokeThickness=1.2,StrokeDashArray=new DoubleCollection{3,3},Opacity=.8,IsHitTestVisible=false});
             string actualText=actualDuration>=1e6?$"{actualDuration/1e6:F3} s":actualDuration>=1000?$"{actualDuration/1000:F2} ms":$"{actualDuration:F1} µs";
             var label=new TextBlock{Text=actualText,Foreground=highlight,FontFamily=new FontFamily("Consolas"),FontSize=12,FontWeight=FontWeights.SemiBold,Background=new SolidColorBrush(Color.FromRgb(32,39,53)),IsHitTestVisible=false};
             label.Measure(new Size(double.PositiveInfinity,double.PositiveInfinity));
@@ -705,8 +704,7 @@ List<DecodedEvent> GetDecodedEvents()
     void DrawCursor(double us,string name,Brush brush)
     {
         double x=XFromTime(us);
-        var line=new Line{X1=x,X2=x,Y1=0,Y2=Wave.Height,Stroke=brush,StrokeThickness=1.5,StrokeDashArray=new DoubleCollection{4,3},IsHitTestVisible=false};
-        Wave.Children.Add(line);
+        Wave.Children.Add(new Line{X1=x,X2=x,Y1=0,Y2=Wave.Height,Stroke=brush,StrokeThickness=1.5,StrokeDashArray=new DoubleCollection{4,3},IsHitTestVisible=false});
         var label=new TextBlock{Text=name,Foreground=Brushes.Black,Background=brush,FontWeight=FontWeights.Bold,Padding=new Thickness(4,2,4,2),IsHitTestVisible=false};
         Canvas.SetLeft(label,Math.Max(0,x-13));Canvas.SetTop(label,2);Wave.Children.Add(label);
     }
